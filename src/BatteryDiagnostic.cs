@@ -20,6 +20,7 @@ using System.Management;
 using Torritix.GalveVex.Common.Interfaces;
 using Torritix.GalveVex.Sdk.Common.Identifiers;
 using ArgumentException = System.ArgumentException;
+using Enum = System.Enum;
 namespace Torritix.GalveVex.Plugins
 {
     [Plugin(Id, Name, Version = Version, Description = Description)]
