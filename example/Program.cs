@@ -38,6 +38,7 @@ var arguments = new BatteryDiagnosticArguments
     SubTests = input.SubTests,
     DiagConsumer = input.Consumer,
     Iterations = input.Iterations,
+    UiEngineInterfaceProxy = input.UiEngine == null ? null : new UiEngine(input.UiEngine.Status, input.UiEngine.ErrorCodes),
 };
 var results = await plugin.RunDiagnosticAsync<List<DiagnosticsDatatypeItem<BatteryDiagnosticResult>>>(
     input.ItemIds, arguments, new ConsoleProgress(), CancellationToken.None);
@@ -55,7 +56,8 @@ foreach (var result in results)
 return 0;
 
 /// <summary>
-/// The input file: the machine, and the diagnostic run (item ids, sub-tests, consumer, iterations).
+/// The input file: the machine, the diagnostic run (item ids, sub-tests, consumer, iterations) and
+/// the UI engine's answer to the Charge Rate test.
 /// </summary>
 class ExampleInput : PlatformInput
 {
@@ -63,7 +65,10 @@ class ExampleInput : PlatformInput
     public List<SubTestInfo>? SubTests { get; set; }
     public DiagConsumerEnum Consumer { get; set; }
     public uint Iterations { get; set; } = 1;
+    public UiEngineAnswer? UiEngine { get; set; }
 }
+
+record UiEngineAnswer(string Status, List<string> ErrorCodes);
 
 class ConsoleProgress : IProgress<ProgressUpdate>
 {

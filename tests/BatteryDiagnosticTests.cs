@@ -225,4 +225,55 @@ namespace Torritix.GalveVex.Plugins.Tests
             Assert.Equal(ResultType.Passed, results.Single().Data.OverallResult.Result);
         }
     }
+
+    public class ChargeRateTests
+    {
+        private static BatteryDiagnosticArguments IdraqArguments(UiEngine engine, params SubTestParameter[] parameters) => new()
+        {
+            DiagConsumer = DiagConsumerEnum.IDRAQ,
+            UiEngineInterfaceProxy = engine,
+            SubTests = [new SubTestInfo { Key = Host.ChargeRate, Parameters = [.. parameters] }],
+        };
+
+        [Fact]
+        public async Task ChargeRate_ForIdraq_RunsThePowerTestThroughTheUiEngine()
+        {
+            var engine = new UiEngine("Failed", ["2000-0331", "2000-0333"]);
+            var arguments = IdraqArguments(engine, new SubTestParameter { Name = " MinChargeRate ", Value = "5000" });
+
+            var (results, updates) = await Host.Run(Host.Start(Host.Battery()), arguments: arguments);
+
+            BatteryDiagnosticResult result = results.Single().Data;
+            Assert.Equal(("2000-0331,2000-0333", ResultType.Failed), (result.GoodChargeRateResultString, result.OverallResult.Result));
+            Assert.Equal(ResultType.Failed, updates.Last(u => u.TestKey == Host.ChargeRate).Result);
+            var request = engine.Requests.Single();
+            Assert.Equal(("BatteryIDM", (ushort)IDMProcessType.PowerTests, "1"), (request.IdmName, request.ProcessType, request.DeviceIndex));
+            Assert.Equal(("MinChargeRate", "5000"), (request.Parameters.Single().Name, request.Parameters.Single().Value));
+        }
+
+        [Theory]
+        [InlineData("Passed", ResultType.Passed)]
+        [InlineData("Aborted", ResultType.Cancelled)]
+        [InlineData("TimedOut", ResultType.Timedout)]
+        [InlineData("InternalError", ResultType.Error)]
+        public async Task ChargeRate_MapsTheUiEngineStatus(string status, ResultType expected)
+        {
+            var (results, _) = await Host.Run(Host.Start(Host.Battery()), arguments: IdraqArguments(new UiEngine(status, ["unused"])));
+
+            Assert.Equal((expected, string.Empty), (results.Single().Data.OverallResult.Result, results.Single().Data.GoodChargeRateResultString));
+        }
+
+        [Fact]
+        public async Task ChargeRate_IsNotSupportedForAnotherConsumer()
+        {
+            var engine = new UiEngine("Passed", []);
+            var arguments = new BatteryDiagnosticArguments { UiEngineInterfaceProxy = engine, SubTests = Host.SubTests(Host.PercentCharge, Host.ChargeRate) };
+
+            var (results, updates) = await Host.Run(Host.Start(Host.Battery()), arguments: arguments);
+
+            Assert.Empty(engine.Requests);
+            Assert.Equal(ResultType.NotSupported, updates.Single(u => u.TestKey == Host.ChargeRate).Result);
+            Assert.Equal(ResultType.Passed, results.Single().Data.OverallResult.Result);
+        }
+    }
 }
