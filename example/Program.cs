@@ -6,6 +6,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Google.Protobuf;
+using Stubs.Windows;
 using Torritix.Client.Framework;
 using Torritix.GalveVex.DiagnosticResults;
 using Torritix.GalveVex.Diagnostics.Common;
@@ -23,6 +24,7 @@ if (args.Length != 1)
 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
 ExampleInput input = JsonSerializer.Deserialize<ExampleInput>(File.ReadAllText(args[0]), options)!;
 
+BatteryStack.Load(input.Batteries);
 var agent = new Agent();
 agent.Plugins.Register(new PlatformServices(input));
 BatteryDiagnostic plugin = agent.Start<BatteryDiagnostic>();

@@ -259,7 +259,7 @@ namespace Torritix.GalveVex.Plugins
                         continue;
                     }
                     SetWinBatteryUnderTest(testBattery);
-                    List<BatteryDiagnosticResult> res = await GetDiagnosticResultsAsync(arguments, progress, deviceIndex, batteries.Count, cancellationToken);
+                    List<BatteryDiagnosticResult> res = await GetDiagnosticResultsAsync(arguments, progress, deviceIndex, totalDeviceCount, cancellationToken);
                     results.AddRange(res.Select(item => new DiagnosticsDatatypeItem<BatteryDiagnosticResult>(item, testBattery.BatteryUniqueID, DateTimeOffset.UtcNow)));
                     deviceIndex++;
                 }

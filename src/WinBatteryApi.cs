@@ -376,7 +376,7 @@ namespace Torritix.GalveVex.Plugins
                 // with ERROR_NO_MORE_ITEMS once every interface has been walked.
                 if ((int)WIN32_ERROR_CODES.ERROR_NO_MORE_ITEMS == Marshal.GetLastWin32Error())
                 {
-                    this._log.Debug($"Total number of batteries: {batteryDevIndex - 1}");
+                    this._log.Debug($"Total number of batteries: {batteryDevIndex}");
                 }
             }
             else

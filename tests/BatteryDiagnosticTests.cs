@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Stubs.Windows;
 using Torritix.Client.Framework;
 using Torritix.GalveVex.DiagnosticResults;
 using Torritix.GalveVex.Diagnostics.Common;
@@ -45,6 +46,15 @@ namespace Torritix.GalveVex.Plugins.Tests
             var agent = new Agent();
             agent.Plugins.Register(new PlatformServices(new PlatformInput { SystemManufacturer = manufacturer, CpuPartNumber = cpu, Batteries = [.. batteries] }));
             return agent.Start<BatteryDiagnostic>();
+        }
+
+        /// <summary>
+        /// A machine with the SC8180XP CPU, whose batteries the Windows battery stack and WMI hold.
+        /// </summary>
+        public static BatteryDiagnostic StartSc8180xp(params BatteryInput[] batteries)
+        {
+            BatteryStack.Load(batteries);
+            return Start("Torritix Inc.", "SC8180XP", batteries);
         }
 
         public static List<SubTestInfo> SubTests(params string[] keys) => keys.Select(k => new SubTestInfo { Key = k }).ToList();
@@ -274,6 +284,60 @@ namespace Torritix.GalveVex.Plugins.Tests
             Assert.Empty(engine.Requests);
             Assert.Equal(ResultType.NotSupported, updates.Single(u => u.TestKey == Host.ChargeRate).Result);
             Assert.Equal(ResultType.Passed, results.Single().Data.OverallResult.Result);
+        }
+    }
+
+    public class Sc8180xpTests
+    {
+        [Fact]
+        public void GetItemIds_AreTheDriversUniqueIds()
+        {
+            var plugin = Host.StartSc8180xp(Host.Battery(BatteryLocation.Primary), Host.Battery(BatteryLocation.Secondary));
+
+            Assert.Equal(["BAT-Primary", "BAT-Secondary"], plugin.GetItemIds(BatteryDiagnosticInfo.Guid));
+        }
+
+        [Fact]
+        public void CollectData_IsEmpty()
+        {
+            Assert.Empty(Host.StartSc8180xp(Host.Battery()).CollectData(CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task Diagnostic_TakesChargeFromWmiAndHealthFromTheDriver()
+        {
+            var plugin = Host.StartSc8180xp(Host.Battery(BatteryLocation.Primary, full: 3600, charge: 80), Host.Battery(BatteryLocation.Secondary, full: 1200, charge: 55));
+
+            var (results, _) = await Host.Run(plugin);
+
+            Assert.Equal(["BAT-Primary", "BAT-Secondary"], results.Select(r => r.ItemId));
+            Assert.Equal(("Passed: Charge 80 was greater than 0", "Passed: Percent health 90 was greater than or equal to 65%", ResultType.Passed),
+                (results[0].Data.PercentChargeGTZeroResultString, results[0].Data.GoodPercentHealthResultString, results[0].Data.OverallResult.Result));
+            Assert.Equal(("Passed: Charge 55 was greater than 0", "Warning: Percent health 30 was between 26% and 50%", ResultType.Warning),
+                (results[1].Data.PercentChargeGTZeroResultString, results[1].Data.GoodPercentHealthResultString, results[1].Data.OverallResult.Result));
+        }
+
+        [Fact]
+        public async Task Diagnostic_WithoutWmiCharge_GivesPercentChargeError()
+        {
+            BatteryInput battery = Host.Battery();
+            battery.RelativeStateOfCharge = null;
+
+            var (results, _) = await Host.Run(Host.StartSc8180xp(battery), arguments: new() { SubTests = Host.SubTests(Host.PercentCharge) });
+
+            Assert.Equal(ResultType.Error, results.Single().Data.OverallResult.Result);
+            Assert.StartsWith("CPS Failed: ", results.Single().Data.PercentChargeGTZeroResultString);
+        }
+
+        [Fact]
+        public async Task Diagnostic_OnOneOfTwoBatteries_Completes()
+        {
+            var plugin = Host.StartSc8180xp(Host.Battery(BatteryLocation.Primary), Host.Battery(BatteryLocation.Secondary));
+
+            var (results, updates) = await Host.Run(plugin, ["BAT-Secondary"]);
+
+            Assert.Equal("BAT-Secondary", results.Single().ItemId);
+            Assert.Equal((100, true), (updates[^1].OverallProgress, updates[^1].IsDiagnosticCompleted));
         }
     }
 }
