@@ -37,8 +37,7 @@ namespace Stubs.Windows
             ManagementObject.Clear();
             foreach (BatteryInput b in batteries.Where(b => b.UniqueId != null))
             {
-                int voltage = b.DesignVoltage ?? 0;
-                if (wb_add_battery(b.UniqueId!, (b.DesignCapacity ?? 0) * voltage / 1000, (b.FullChargeCapacity ?? 0) * voltage / 1000, b.CycleCount ?? 0) < 0)
+                if (wb_add_battery(b.UniqueId!, b.MilliwattHours(b.DesignCapacity) ?? 0, b.MilliwattHours(b.FullChargeCapacity) ?? 0, b.CycleCount ?? 0) < 0)
                 {
                     throw new InvalidOperationException("The battery stack stand-in holds no more batteries.");
                 }

@@ -52,6 +52,11 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public string? Eppid { get; set; }
         /// <summary>The strings SMBIOS holds for this battery, found by its serial number.</summary>
         public SmBiosBattery? SmBios { get; set; }
+
+        /// <summary>
+        /// mWh from mAh and the design voltage in mV; null where either is missing.
+        /// </summary>
+        public int? MilliwattHours(int? milliampHours) => milliampHours * DesignVoltage / 1000;
     }
 
     public class SimulatedBattery(BatteryInput input) : IBattery
@@ -62,13 +67,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         private static string Value(string? value, [CallerMemberName] string name = "")
             => value ?? throw new NotImplementedException($"{name} is not available");
 
-        /// <summary>
-        /// mWh from mAh and the design voltage in mV.
-        /// </summary>
         private int Capacity(int? milliampHours, CapacityUnits units, [CallerMemberName] string name = "")
-            => units == CapacityUnits.MilliampHour
-                ? Value(milliampHours, name)
-                : Value(milliampHours, name) * Value(input.DesignVoltage, name) / 1000;
+            => Value(units == CapacityUnits.MilliampHour ? milliampHours : input.MilliwattHours(milliampHours), name);
 
         public BatteryLocation BatteryLocation => input.Location;
         public string BatteryInstanceId => input.InstanceId;
