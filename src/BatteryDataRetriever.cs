@@ -146,7 +146,7 @@ namespace Torritix.GalveVex.Plugins
                 TryGet(() => info.FullChargeCapacityInmAh = battery.GetFullChargeCapacity(CapacityUnits.MilliampHour), "GetFullChargeCapacity with Mah");
                 TryGet(() => info.FullChargeCapacityInmWh = battery.GetFullChargeCapacity(CapacityUnits.MilliwattHour), "GetFullChargeCapacity with Mwh");
                 info.ChargingMode = info.ManufacturerAccessCode is not null
-                                    ?(((((info.ManufacturerAccessCode & 1800) == 1800) ? BatteryDeviceInfo.Types.ChargingModes.ChargeDisable
+                                    ?(((((info.ManufacturerAccessCode & 0x1800) == 0x1800) ? BatteryDeviceInfo.Types.ChargingModes.ChargeDisable
                                     : (((info.ManufacturerAccessCode & 0x08) == 0x08) ? BatteryDeviceInfo.Types.ChargingModes.BoundedCharging
                                     : BatteryDeviceInfo.Types.ChargingModes.StandardCharging))))
                                     : BatteryDeviceInfo.Types.ChargingModes.Unknown;

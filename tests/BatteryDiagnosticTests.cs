@@ -113,7 +113,8 @@ namespace Torritix.GalveVex.Plugins.Tests
         [Theory]
         [InlineData(null, "OK", BatteryDeviceInfo.Types.ChargingModes.Unknown, BatteryDeviceInfo.Types.BatteryStatus.Ok)]
         [InlineData(0x0008u, "Predict Failure", BatteryDeviceInfo.Types.ChargingModes.BoundedCharging, BatteryDeviceInfo.Types.BatteryStatus.PredictFailure)]
-        [InlineData(1800u, "Lost Comm", BatteryDeviceInfo.Types.ChargingModes.ChargeDisable, BatteryDeviceInfo.Types.BatteryStatus.Lostcomm)]
+        [InlineData(0x0708u, "OK", BatteryDeviceInfo.Types.ChargingModes.BoundedCharging, BatteryDeviceInfo.Types.BatteryStatus.Ok)]
+        [InlineData(0x1800u, "Lost Comm", BatteryDeviceInfo.Types.ChargingModes.ChargeDisable, BatteryDeviceInfo.Types.BatteryStatus.Lostcomm)]
         [InlineData(0x0000u, "Unheard of", BatteryDeviceInfo.Types.ChargingModes.StandardCharging, BatteryDeviceInfo.Types.BatteryStatus.Unspecified)]
         public void CollectData_MapsChargingModeAndStatus(uint? access, string status, BatteryDeviceInfo.Types.ChargingModes mode, BatteryDeviceInfo.Types.BatteryStatus expected)
         {
