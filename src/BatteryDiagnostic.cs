@@ -175,6 +175,7 @@ namespace Torritix.GalveVex.Plugins
             int deviceIndex = 1;
             _uiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
             _lastOverallProgressReported = 0;
+            _hasExceptionOccured = false;
             if (arguments.SubTests?.Count > 0)
             {
                 subTestInfos = arguments.SubTests;

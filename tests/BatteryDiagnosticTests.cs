@@ -225,6 +225,24 @@ namespace Torritix.GalveVex.Plugins.Tests
         }
 
         [Fact]
+        public async Task RunAfterAFailedRun_EndsWithItsOwnResult()
+        {
+            var plugin = Host.Start(Host.Battery());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Host.Run(plugin, arguments: new() { DiagConsumer = DiagConsumerEnum.IDRAQ, UiEngineInterfaceProxy = new UnreachableUiEngine() }));
+
+            var (_, updates) = await Host.Run(plugin);
+
+            Assert.Equal((ResultType.Passed, 100, true), (updates[^1].Result, updates[^1].OverallProgress, updates[^1].IsDiagnosticCompleted));
+        }
+
+        private class UnreachableUiEngine : uiEngineServerInterfaces
+        {
+            public Task InvokeUI(string idmName, ushort processType, string deviceIndex, List<SubTestParam> parameters, CancellationToken cancellationToken) => throw new InvalidOperationException("The UI engine is not running.");
+            public Task<string> GetTestStatus() => throw new InvalidOperationException();
+            public Task<List<string>> GetTestErrorCodes() => throw new InvalidOperationException();
+        }
+
+        [Fact]
         public async Task OtherPlatform_NamesBatteriesByInstanceId()
         {
             BatteryInput battery = Host.Battery(BatteryLocation.NA);
