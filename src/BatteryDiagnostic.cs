@@ -176,6 +176,7 @@ namespace Torritix.GalveVex.Plugins
             _uiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
             _lastOverallProgressReported = 0;
             _hasExceptionOccured = false;
+            subTestInfos = [];
             if (arguments.SubTests?.Count > 0)
             {
                 subTestInfos = arguments.SubTests;

@@ -213,7 +213,8 @@ namespace Torritix.GalveVex.Plugins.Tests
         {
             var arguments = new BatteryDiagnosticArguments { SubTests = Host.SubTests(Host.PercentHealth, "idiag.battery.test.Bogus") };
 
-            var (results, updates) = await Host.Run(Host.Start(Host.Battery(charge: 0)), arguments: arguments);
+            var plugin = Host.Start(Host.Battery(charge: 0));
+            var (results, updates) = await Host.Run(plugin, arguments: arguments);
 
             BatteryDiagnosticResult result = results.Single().Data;
             Assert.False(result.PercentChargeGTZeroRun);
@@ -222,6 +223,9 @@ namespace Torritix.GalveVex.Plugins.Tests
             ProgressUpdate notSupported = updates.Single(u => u.TestKey == "idiag.battery.test.Bogus");
             Assert.Equal(ResultType.NotSupported, notSupported.Result);
             Assert.DoesNotContain(updates, u => u.TestKey == Host.PercentCharge);
+
+            var (unfiltered, _) = await Host.Run(plugin);
+            Assert.Equal((true, true, ResultType.Failed), (unfiltered.Single().Data.PercentChargeGTZeroRun, unfiltered.Single().Data.GoodPercentHealthRun, unfiltered.Single().Data.OverallResult.Result));
         }
 
         [Fact]
