@@ -673,6 +673,7 @@ namespace Torritix.GalveVex.Plugins
                     result.GoodPercentHealthResultString = health switch
                     {
                         PercentHealthLevel.Good => result.GoodPercentHealthResultString,
+                        PercentHealthLevel.Caution => result.GoodPercentHealthResultString,
                         PercentHealthLevel.Warning => result.GoodPercentHealthResultString,
                         PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than {26}%",
                         _ => throw new InvalidOperationException($"Unknown percent health level: {health}"),
@@ -680,6 +681,7 @@ namespace Torritix.GalveVex.Plugins
                     resultType = health switch
                     {
                         PercentHealthLevel.Good => resultType,
+                        PercentHealthLevel.Caution => resultType,
                         PercentHealthLevel.Warning => resultType,
                         PercentHealthLevel.Bad => ResultType.Failed,
                         _ => ResultType.Error,

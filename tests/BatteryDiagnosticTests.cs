@@ -177,6 +177,7 @@ namespace Torritix.GalveVex.Plugins.Tests
         [InlineData(0x5B00u, 3600, ResultType.Warning, "Warning: battery soft failure found - Over Heat At Start Of Charge")]
         [InlineData(0x7B00u, 1200, ResultType.Warning, "Warning: battery soft failure found - Over Heat While Charging")]
         [InlineData(0x8B00u, 3600, ResultType.Warning, "Warning: battery soft failure found - Over Heat During Discharge")]
+        [InlineData(0x6A00u, 2400, ResultType.Warning, "Warning: battery soft failure found - Over Current On Charge")]
         [InlineData(0x8B00u, 800, ResultType.Failed, "Failed: Percent health 20 was less than 26%")]
         [InlineData(0x1A00u, 3600, ResultType.Error, "CPS Failed: Unknown over current failure: 6656")]
         public async Task PercentHealth_DecodesManufacturerAccessFailures(uint access, int full, ResultType expected, string text)
