@@ -411,12 +411,12 @@ namespace Torritix.GalveVex.Plugins
 
                     // Objects whose DeviceID is not a string are skipped. DeviceID is matched
                     // case-insensitively, and the ushort percentage of the first match is taken,
-                    // so a battery at 85% yields 85.
+                    // so a battery at 85% yields 85; with no match it stays -1.
                     estimatedChargeRemaining = (results
                         .Where(bat => bat["DeviceID"] is string deviceId &&
                                       string.Equals(batteryId, (string)deviceId, StringComparison.OrdinalIgnoreCase))
-                        .Select(bat => (ushort)bat["EstimatedChargeRemaining"])
-                    ).FirstOrDefault();
+                        .Select(bat => (int)(ushort)bat["EstimatedChargeRemaining"])
+                    ).FirstOrDefault(-1);
 
                     this._log?.Info($"WinBattery API: {nameof(GetRelativeStateOfCharge)} : battery estimated charge remaining {estimatedChargeRemaining}");
 

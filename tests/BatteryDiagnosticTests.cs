@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Management;
 using Stubs.Windows;
 using Torritix.Client.Framework;
 using Torritix.GalveVex.DiagnosticResults;
@@ -341,13 +342,20 @@ namespace Torritix.GalveVex.Plugins.Tests
                 (results[1].Data.PercentChargeGTZeroResultString, results[1].Data.GoodPercentHealthResultString, results[1].Data.OverallResult.Result));
         }
 
-        [Fact]
-        public async Task Diagnostic_WithoutWmiCharge_GivesPercentChargeError()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task Diagnostic_WithoutWmiCharge_GivesPercentChargeError(bool batteryInWmi)
         {
             BatteryInput battery = Host.Battery();
             battery.RelativeStateOfCharge = null;
+            var plugin = Host.StartSc8180xp(battery);
+            if (!batteryInWmi)
+            {
+                ManagementObject.Clear();
+            }
 
-            var (results, _) = await Host.Run(Host.StartSc8180xp(battery), arguments: new() { SubTests = Host.SubTests(Host.PercentCharge) });
+            var (results, _) = await Host.Run(plugin, arguments: new() { SubTests = Host.SubTests(Host.PercentCharge) });
 
             Assert.Equal(ResultType.Error, results.Single().Data.OverallResult.Result);
             Assert.StartsWith("CPS Failed: ", results.Single().Data.PercentChargeGTZeroResultString);
