@@ -102,6 +102,20 @@ namespace Torritix.GalveVex.Plugins
         );
 
         /// <summary>
+        /// Closes a battery device handle from CreateFile.
+        /// </summary>
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        internal static extern bool CloseHandle(IntPtr handle);
+
+        /// <summary>
+        /// Frees the device information set from SetupDiGetClassDevs.
+        /// </summary>
+        [DllImport("setupapi.dll", SetLastError = true)]
+        [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        public static extern bool SetupDiDestroyDeviceInfoList(IntPtr hDevInfo);
+
+        /// <summary>
         /// Overload for the tag query, where the input and the output are each a single 32-bit
         /// value passed by reference.
         /// </summary>
@@ -303,6 +317,7 @@ namespace Torritix.GalveVex.Plugins
                                     else
                                     {
                                         this._log.Debug($"DeviceIoControl error in getting battery unique id.");
+                                        CloseHandle(batteryDevHandle);
                                         // The index is advanced here because continue skips the
                                         // increment at the end of the loop; without it the same
                                         // interface would be queried forever.
@@ -333,6 +348,7 @@ namespace Torritix.GalveVex.Plugins
                                     else
                                     {
                                         this._log.Debug($"DeviceIoControl error in getting battery details.");
+                                        CloseHandle(batteryDevHandle);
                                         // Same index step as for the ID failure, for the same
                                         // reason.
                                         batteryDevIndex++;
@@ -352,6 +368,7 @@ namespace Torritix.GalveVex.Plugins
                                     // loop moves on to the next index.
                                     this._log.Debug($"DeviceIoControl IOCTL_BATTERY_QUERY_TAG returns error {Marshal.GetLastWin32Error()} ");
                                 }
+                                CloseHandle(batteryDevHandle);
                             }
                             else
                             {
@@ -378,6 +395,7 @@ namespace Torritix.GalveVex.Plugins
                 {
                     this._log.Debug($"Total number of batteries: {batteryDevIndex}");
                 }
+                SetupDiDestroyDeviceInfoList(hdw);
             }
             else
             {

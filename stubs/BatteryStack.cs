@@ -27,6 +27,14 @@ namespace Stubs.Windows
         [DllImport(Library)]
         private static extern void wb_clear();
 
+        [DllImport(Library)]
+        private static extern int wb_open_handles();
+
+        /// <summary>
+        /// The device information sets and battery handles opened since the last Load and not yet closed.
+        /// </summary>
+        public static int OpenHandles => wb_open_handles();
+
         /// <summary>
         /// Replaces the batteries with those of the input that have a unique id: the driver reports
         /// capacities in mWh (mAh x design voltage), WMI the charge as EstimatedChargeRemaining.

@@ -320,6 +320,7 @@ namespace Torritix.GalveVex.Plugins.Tests
             var plugin = Host.StartSc8180xp(Host.Battery(BatteryLocation.Primary), Host.Battery(BatteryLocation.Secondary));
 
             Assert.Equal(["BAT-Primary", "BAT-Secondary"], plugin.GetItemIds(BatteryDiagnosticInfo.Guid));
+            Assert.Equal(0, BatteryStack.OpenHandles);
         }
 
         [Fact]

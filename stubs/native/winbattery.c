@@ -1,6 +1,6 @@
 /*
  * Stands in for the Windows battery stack (setupapi.dll, kernel32.dll and the battery driver):
- * the five functions that WinBatteryApi imports, over the batteries that BatteryStack.cs adds.
+ * the seven functions that WinBatteryApi imports, over the batteries that BatteryStack.cs adds.
  * Errors are left in errno, which .NET reads as the last Win32 error.
  */
 #include <errno.h>
@@ -48,6 +48,8 @@ typedef struct { uint16_t unique_id[MAX_ID + 1]; int32_t designed, full, cycles;
 
 static battery batteries[MAX_BATTERIES];
 static int battery_count;
+/* Device information sets and battery handles opened and not yet closed. */
+static int open_handles;
 
 /* Adds a battery (capacities in mWh); returns its index, or -1 when there is no room. */
 int wb_add_battery(const uint16_t *unique_id, int32_t designed, int32_t full, int32_t cycles)
@@ -67,6 +69,12 @@ int wb_add_battery(const uint16_t *unique_id, int32_t designed, int32_t full, in
 void wb_clear(void)
 {
     battery_count = 0;
+    open_handles = 0;
+}
+
+int wb_open_handles(void)
+{
+    return open_handles;
 }
 
 static int fail(int error)
@@ -88,7 +96,16 @@ intptr_t SetupDiGetClassDevs(const guid_t *class_guid, const char *enumerator, i
         errno = ERROR_INVALID_PARAMETER;
         return -1;
     }
+    open_handles++;
     return DEVICE_SET;
+}
+
+int SetupDiDestroyDeviceInfoList(intptr_t set)
+{
+    if (set != DEVICE_SET)
+        return fail(ERROR_INVALID_HANDLE);
+    open_handles--;
+    return 1;
 }
 
 int SetupDiEnumDeviceInterfaces(intptr_t set, void *devinfo, const guid_t *class_guid, int index, device_interface_data *data)
@@ -134,11 +151,22 @@ intptr_t CreateFile(const char *file_name, uint32_t access, uint32_t share, void
     char path[128];
     for (int index = 0; index < battery_count; index++) {
         device_path(index, path, sizeof path);
-        if (strcmp(file_name, path) == 0)
+        if (strcmp(file_name, path) == 0) {
+            open_handles++;
             return FIRST_HANDLE + index;
+        }
     }
     errno = ERROR_FILE_NOT_FOUND;
     return -1;
+}
+
+int CloseHandle(intptr_t handle)
+{
+    int index = (int)(handle - FIRST_HANDLE);
+    if (index < 0 || index >= battery_count)
+        return fail(ERROR_INVALID_HANDLE);
+    open_handles--;
+    return 1;
 }
 
 /* The tag of battery n is n + 1; 0 would mean no battery. */
