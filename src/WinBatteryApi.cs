@@ -255,6 +255,7 @@ namespace Torritix.GalveVex.Plugins
                             FileMode.Open,
                             FILE_ATTRIBUTES.Normal,
                             IntPtr.Zero);
+                            Marshal.FreeHGlobal(detDataBuffer);
 
                             // Checks the handle against INVALID_HANDLE_VALUE (-1) before any
                             // driver query.
@@ -378,6 +379,7 @@ namespace Torritix.GalveVex.Plugins
                         else
                         {
                             this._log.Debug($"SetupDiGetDeviceInterfaceDetail returns error {Marshal.GetLastWin32Error()} ");
+                            Marshal.FreeHGlobal(detDataBuffer);
                         }
                     }
                     else
