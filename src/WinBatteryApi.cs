@@ -219,8 +219,8 @@ namespace Torritix.GalveVex.Plugins
 
                         // This is the value the API expects in the first DWORD of the detail
                         // structure, not the buffer length: 8 in a 64-bit process, otherwise 4
-                        // plus Marshal.SystemDefaultCharSize.
-                        int cbSize = Marshal.SystemDefaultCharSize;
+                        // plus the one-byte character of the ANSI entry point.
+                        int cbSize = sizeof(byte);
                         if (IntPtr.Size == 8)
                         {
                             cbSize = 8;
