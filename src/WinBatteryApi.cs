@@ -319,6 +319,9 @@ namespace Torritix.GalveVex.Plugins
                                     {
                                         this._log.Debug($"DeviceIoControl error in getting battery unique id.");
                                         CloseHandle(batteryDevHandle);
+                                        Marshal.FreeHGlobal(intPtrBatteryId);
+                                        Marshal.FreeHGlobal(ptrInBuf);
+                                        Marshal.FreeHGlobal(ptrOutBuf);
                                         // The index is advanced here because continue skips the
                                         // increment at the end of the loop; without it the same
                                         // interface would be queried forever.
@@ -350,6 +353,8 @@ namespace Torritix.GalveVex.Plugins
                                     {
                                         this._log.Debug($"DeviceIoControl error in getting battery details.");
                                         CloseHandle(batteryDevHandle);
+                                        Marshal.FreeHGlobal(ptrInBuf);
+                                        Marshal.FreeHGlobal(ptrOutBuf);
                                         // Same index step as for the ID failure, for the same
                                         // reason.
                                         batteryDevIndex++;
