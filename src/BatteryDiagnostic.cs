@@ -420,7 +420,7 @@ namespace Torritix.GalveVex.Plugins
 
                             progressData.Duration = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                             progressData.Progress = 100;
-                            progressData.OverallProgress = (int)(100f / testList.Count / (float)battArgs.Iterations);
+                            progressData.OverallProgress = (int)(100f / runnableTests.Count / (float)battArgs.Iterations);
                             progressData.OverallProgress = _lastOverallProgressReported + progressData.OverallProgress / totalDeviceCount;
                             _lastOverallProgressReported = progressData.OverallProgress;
                             progressData.Result = testResult;
@@ -429,7 +429,7 @@ namespace Torritix.GalveVex.Plugins
                                                                     test.Name == "Percent Charge" ? battResult.PercentChargeGTZeroResultString :
                                                                     test.Name == "Percent Health" ? battResult.GoodPercentHealthResultString :
                                                                     battResult.GoodChargeRateResultString;
-                            if (testList.Count == _completedSubTestsCount)
+                            if (runnableTests.Count == _completedSubTestsCount)
                             {
                                 if (deviceIndex == totalDeviceCount || progressData.OverallProgress == 100)
                                 {
@@ -800,6 +800,7 @@ namespace Torritix.GalveVex.Plugins
                         break;
                 }
             }
+            _completedSubTestsCount++;
             return resultType;
         }
     }
