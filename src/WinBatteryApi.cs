@@ -52,7 +52,7 @@ namespace Torritix.GalveVex.Plugins
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
         public static extern bool SetupDiEnumDeviceInterfaces(
             IntPtr hDevInfo,
-            IntPtr devInvo,
+            IntPtr devInfo,
             ref Guid interfaceClassGuid,
             int memberIndex,
             ref SP_DEVICE_INTERFACE_DATA deviceInterfaceData
@@ -181,11 +181,11 @@ namespace Torritix.GalveVex.Plugins
 
             List<WinBattery> batteries = new List<WinBattery>();
 
-            IntPtr hdw = SetupDiGetClassDevs(ref batteryClassGuid, null, IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
+            IntPtr hDevInfo = SetupDiGetClassDevs(ref batteryClassGuid, null, IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
             // Any handle other than INVALID_HANDLE_VALUE is taken as a usable device information
             // set.
-            if (hdw.ToInt64() != -1L ||
-                hdw.ToInt32() != -1)
+            if (hDevInfo.ToInt64() != -1L ||
+                hDevInfo.ToInt32() != -1)
             {
                 SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA();
                 // cbSize must hold the marshalled size before enumeration; the same instance is
@@ -194,7 +194,7 @@ namespace Torritix.GalveVex.Plugins
 
                 // Walks the interfaces by index, starting at 0.
                 while (SetupDiEnumDeviceInterfaces(
-                    hdw, IntPtr.Zero, ref batteryClassGuid, batteryDevIndex, ref deviceInterfaceData))
+                    hDevInfo, IntPtr.Zero, ref batteryClassGuid, batteryDevIndex, ref deviceInterfaceData))
                 {
                     uint neededSize = 0;
                     PInvoke.Setupapi.SpDevInfoData devInfo = new PInvoke.Setupapi.SpDevInfoData();
@@ -203,7 +203,7 @@ namespace Torritix.GalveVex.Plugins
                     // The first call passes a null buffer of size 0 only to learn neededSize; it
                     // is expected to fail, and its result is not used.
                     bool success = SetupDiGetDeviceInterfaceDetail(
-                        hdw,
+                        hDevInfo,
                         ref deviceInterfaceData,
                         IntPtr.Zero,
                         0,
@@ -238,7 +238,7 @@ namespace Torritix.GalveVex.Plugins
                         // On success the device path starts at byte offset 4, right after the
                         // cbSize DWORD, and is read as ANSI to match the entry point.
                         if (SetupDiGetDeviceInterfaceDetail(
-                        hdw,
+                        hDevInfo,
                         ref deviceInterfaceData,
                         detDataBuffer,
                         neededSize,
@@ -266,14 +266,14 @@ namespace Torritix.GalveVex.Plugins
                                 // treated as no battery, and the device is skipped.
                                 BATTERY_QUERY_INFORMATION batteryQueryInfo = new BATTERY_QUERY_INFORMATION();
                                 UInt32 outByteCount = 0;
-                                // byteCount is the tag query's input, a wait timeout; 0 asks the
-                                // driver to answer at once.
-                                UInt32 byteCount = 0;
+                                // waitTimeout is the tag query's input; 0 asks the driver to
+                                // answer at once.
+                                UInt32 waitTimeout = 0;
                                 // Get battery query tag from handle
                                 if (DeviceIoControl(batteryDevHandle,
                                     IOCTL_BATTERY_QUERY_TAG,
-                                    ref byteCount,
-                                    (uint)Marshal.SizeOf(byteCount),
+                                    ref waitTimeout,
+                                    (uint)Marshal.SizeOf(waitTimeout),
                                     ref batteryQueryInfo.BatteryTag,
                                     (uint)Marshal.SizeOf(batteryQueryInfo.BatteryTag),
                                     out outByteCount,
@@ -402,7 +402,7 @@ namespace Torritix.GalveVex.Plugins
                 {
                     this._log.Debug($"Total number of batteries: {batteryDevIndex}");
                 }
-                SetupDiDestroyDeviceInfoList(hdw);
+                SetupDiDestroyDeviceInfoList(hDevInfo);
             }
             else
             {
