@@ -101,7 +101,7 @@ namespace Torritix.GalveVex.Plugins
         {
             if (!_isWarlockARMCPU)
             { 
-                return _cps?.Value.EnumerateBatteries(CpsDataRetrievalMethod.WMI).Select(b => $"{ItemIdPrefix}{MapBattery(b)}").ToList() ?? null;
+                return _cps?.Value.EnumerateBatteries(CpsDataRetrievalMethod.WMI).Select(b => $"{ItemIdPrefix}{MapBattery(b)}").ToList();
             }
             else
             {
@@ -390,12 +390,10 @@ namespace Torritix.GalveVex.Plugins
                         {
                             foreach (Torritix.GalveVex.Metadata.SubTestInfo? test in this.subTestInfos)
                             {
-                                string NA = string.Empty;
                                 if (!diagnosticInfos.Where(s => s.DiagTestKey == test.Key).Any())
                                 {
-                                    NA = "NotSupported";
                                     resultKeys.Add(BaseDiagnostic.GetMappedResultKey(ResultType.NotSupported));
-                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", test.Key, NA, "NotApplicable");
+                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", test.Key, "NotSupported", "NotApplicable");
                                 }
                             }
                         }
@@ -420,7 +418,7 @@ namespace Torritix.GalveVex.Plugins
 
                             progressData.Duration = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                             progressData.Progress = 100;
-                            progressData.OverallProgress = (int)(100f / runnableTests.Count / (float)battArgs.Iterations);
+                            progressData.OverallProgress = (int)(100f / runnableTests.Count / battArgs.Iterations);
                             progressData.OverallProgress = _lastOverallProgressReported + progressData.OverallProgress / totalDeviceCount;
                             _lastOverallProgressReported = progressData.OverallProgress;
                             progressData.Result = testResult;

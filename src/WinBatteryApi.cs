@@ -202,7 +202,7 @@ namespace Torritix.GalveVex.Plugins
 
                     // The first call passes a null buffer of size 0 only to learn neededSize; it
                     // is expected to fail, and its result is not used.
-                    bool success = SetupDiGetDeviceInterfaceDetail(
+                    SetupDiGetDeviceInterfaceDetail(
                         hDevInfo,
                         ref deviceInterfaceData,
                         IntPtr.Zero,
@@ -439,7 +439,7 @@ namespace Torritix.GalveVex.Plugins
                     // so a battery at 85% yields 85; with no match it stays -1.
                     estimatedChargeRemaining = (results
                         .Where(bat => bat["DeviceID"] is string deviceId &&
-                                      string.Equals(batteryId, (string)deviceId, StringComparison.OrdinalIgnoreCase))
+                                      string.Equals(batteryId, deviceId, StringComparison.OrdinalIgnoreCase))
                         .Select(bat => (int)(ushort)bat["EstimatedChargeRemaining"])
                     ).FirstOrDefault(-1);
 
