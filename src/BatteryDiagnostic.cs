@@ -652,10 +652,10 @@ namespace Torritix.GalveVex.Plugins
                 {
                     result.GoodPercentHealthResultString = health switch
                     {
-                        PercentHealthLevel.Good => $"Passed: Percent health {healthPercentage} was greater than or equal to {65}%",
-                        PercentHealthLevel.Caution => $"Passed: Percent health {healthPercentage} was between {51}% and {64}%",
-                        PercentHealthLevel.Warning => $"Warning: Percent health {healthPercentage} was between {26}% and {50}%",
-                        PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than {25}%",
+                        PercentHealthLevel.Good => $"Passed: Percent health {healthPercentage} was greater than or equal to 65%",
+                        PercentHealthLevel.Caution => $"Passed: Percent health {healthPercentage} was between 51% and 64%",
+                        PercentHealthLevel.Warning => $"Warning: Percent health {healthPercentage} was between 26% and 50%",
+                        PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than 25%",
                         _ => throw new InvalidOperationException($"Unknown percent health level: {health}"),
                     };
                     resultType = health switch
@@ -673,7 +673,7 @@ namespace Torritix.GalveVex.Plugins
                         PercentHealthLevel.Good => result.GoodPercentHealthResultString,
                         PercentHealthLevel.Caution => result.GoodPercentHealthResultString,
                         PercentHealthLevel.Warning => result.GoodPercentHealthResultString,
-                        PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than {26}%",
+                        PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than 26%",
                         _ => throw new InvalidOperationException($"Unknown percent health level: {health}"),
                     };
                     resultType = health switch
@@ -735,10 +735,10 @@ namespace Torritix.GalveVex.Plugins
                 health = healthPercentage >= 65 ? PercentHealthLevel.Good : healthPercentage >= 51 ? PercentHealthLevel.Caution : healthPercentage >= 26 ? PercentHealthLevel.Warning : PercentHealthLevel.Bad;
                 result.GoodPercentHealthResultString = health switch
                 {
-                    PercentHealthLevel.Good => $"Passed: Percent health {healthPercentage} was greater than or equal to {65}%",
-                    PercentHealthLevel.Caution => $"Passed: Percent health {healthPercentage} was between {51}% and {64}%",
-                    PercentHealthLevel.Warning => $"Warning: Percent health {healthPercentage} was between {26}% and {50}%",
-                    PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than {25}%",
+                    PercentHealthLevel.Good => $"Passed: Percent health {healthPercentage} was greater than or equal to 65%",
+                    PercentHealthLevel.Caution => $"Passed: Percent health {healthPercentage} was between 51% and 64%",
+                    PercentHealthLevel.Warning => $"Warning: Percent health {healthPercentage} was between 26% and 50%",
+                    PercentHealthLevel.Bad => $"Failed: Percent health {healthPercentage} was less than 25%",
                     _ => throw new InvalidOperationException($"Unknown percent health level: {health}"),
                 };
                 resultType = health switch
