@@ -76,7 +76,7 @@ namespace Torritix.GalveVex.Plugins
         public BatteryDiagnostic(IAgent agent) : base(LogId, Torritix.GalveVex.Metadata.BatteryDiagnosticInfo.Guid)//No LogId field in metadata, so hard CODE here
         {
             _agent = agent;
-            _cps = new Lazy<Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces.ICommonPlatformServices>(() => _agent.PluginManager.FindPluginsByType<ICommonPlatformServices>(PluginResolution.Default).FirstOrDefault());
+            _cps = new Lazy<ICommonPlatformServices>(() => _agent.PluginManager.FindPluginsByType<ICommonPlatformServices>(PluginResolution.Default).FirstOrDefault());
             if (_cps == null)
             {
                 throw new UnavailablePluginDependencyException($"The CPS cannot be resolved.");
