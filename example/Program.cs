@@ -1,6 +1,6 @@
 /*
  * The host: builds the stand-ins from an input file, has the agent start the battery plug-in, and
- * prints what each of its jobs gives: item ids, telemetry, and the battery diagnostic's progress
+ * prints what it gives: item ids, telemetry, and the battery diagnostic's progress
  * and results.
  */
 using System.Text.Json;
