@@ -454,7 +454,7 @@ namespace Torritix.GalveVex.Plugins
                         progressData.Result = ResultType.Cancelled;
                         progressData.ResultKey = GetMappedResultKey(progressData.Result);
                         (battResult.OverallResult.ResultString, battResult.OverallResult.Result) = EvaluateOverallResult(new List<string> { progressData.ResultKey });
-                        return await Task.FromResult(batteryDiagnosticResults);
+                        return batteryDiagnosticResults;
                     }
                     catch (Exception exp)
                     {
@@ -493,7 +493,7 @@ namespace Torritix.GalveVex.Plugins
 
                 _log.Info($"{nameof(BatteryDiagnostic)}: Completed execution: {progressData.OverallProgress}% done with result {progressData.ResultKey}");
             }
-            return await Task.FromResult(batteryDiagnosticResults);
+            return batteryDiagnosticResults;
         }
 
         /// <summary>
