@@ -165,7 +165,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log?.Error("Failure executing the Battery Telemetry Data Collection.").Debug(ex, $"CreateBatteryDataEx: An exception occurred while collecting Info");
+                _log?.Error(BatteryDiagnostic.CollectErrorMessage).Debug(ex, $"CreateBatteryDataEx: An exception occurred while collecting Info");
                 return null;
             }
         }
@@ -189,7 +189,7 @@ namespace Torritix.GalveVex.Plugins
                     BatteryDataEx? data = CreateBatteryDataEx(battery);
                     if (data == null)
                     {
-                        _log?.Error("Failure executing the Battery Telemetry Data Collection.").Debug($"GetBatteryInformation: Fail to get battery data, skip to next.");
+                        _log?.Error(BatteryDiagnostic.CollectErrorMessage).Debug($"GetBatteryInformation: Fail to get battery data, skip to next.");
                         continue;
                     }
                     batteryDataExList.Add(data);
@@ -199,7 +199,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log?.Error("Failure executing the Battery Telemetry Data Collection.").Debug(ex, $"GetBatteryInformation: An exception occurred.");
+                _log?.Error(BatteryDiagnostic.CollectErrorMessage).Debug(ex, $"GetBatteryInformation: An exception occurred.");
                 return null;
             }
 
@@ -238,7 +238,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception ex)
             {
-                _log?.Error("Failure executing the Battery Telemetry Data Collection.").Debug(ex, $"CollectData");
+                _log?.Error(BatteryDiagnostic.CollectErrorMessage).Debug(ex, $"CollectData");
                 return new List<CommodityDataCommonFormat>();
             }
         }
